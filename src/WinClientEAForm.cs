@@ -1120,7 +1120,13 @@ namespace velrito.winclient.WinClientEA
                     // Removes both the menu item and its bean, so contextMenuParameters does not
                     // grow across reconnects.
                     contextMenuParameters.Remove(((CustomMenuItem)menuItemList[i]).getId());
-                    contextMenu.MenuItems.Remove((System.Windows.Forms.MenuItem)menuItemList[i]);
+                    // Found by its position, as Index does not follow it under Mono; a submenu
+                    // item is not in the tray menu and goes with its parent.
+                    int position = contextMenu.MenuItems.IndexOf((System.Windows.Forms.MenuItem)menuItemList[i]);
+                    if (position != -1)
+                    {
+                        contextMenu.MenuItems.RemoveAt(position);
+                    }
                 }
 
                 menuItemList.Clear();

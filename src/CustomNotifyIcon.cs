@@ -1,0 +1,24 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace velrito.winclient.WinClientEA
+{
+    /// <summary>
+    /// Shows balloons through a notify icon of its own.
+    /// </summary>
+    public class CustomNotifyIcon
+    {
+        private NotifyIcon notifyIcon = new NotifyIcon();
+
+        // iconKind is a ToolTipIcon value: 1 is information.
+        public void ShowBalloon(int iconKind, string title, string text, int timeout)
+        {
+            notifyIcon.Icon = SystemIcons.Information;
+            notifyIcon.Visible = true;
+            notifyIcon.BalloonTipIcon = (ToolTipIcon)iconKind;
+            notifyIcon.BalloonTipTitle = title;
+            notifyIcon.BalloonTipText = text;
+            notifyIcon.ShowBalloonTip(timeout);
+        }
+    }
+}
