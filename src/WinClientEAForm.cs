@@ -1049,8 +1049,10 @@ namespace velrito.winclient.WinClientEA
 
                 handleError(paramRet);
 
-                // Opening the list marks messages read on the server and ends blinking.
+                // Opening the list marks messages read on the server and ends blinking, so the
+                // next new message starts it again.
                 blinkTimer.Stop();
+                timerIsStarted = false;
 
                 isBlinking = false;
 

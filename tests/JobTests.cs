@@ -131,6 +131,7 @@ namespace velrito.winclient.Tests
 
             addMessage("False");
             poll();
+            Assert.True(get<Timer>("blinkTimer").Enabled);
             call("trayIconEA_DoubleClick", null, EventArgs.Empty);
             Assert.False(server.unread.ContainsKey(user));
             Assert.False(get<Timer>("blinkTimer").Enabled);
