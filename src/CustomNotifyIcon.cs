@@ -10,6 +10,12 @@ namespace velrito.winclient.WinClientEA
     {
         private NotifyIcon notifyIcon = new NotifyIcon();
 
+        public CustomNotifyIcon()
+        {
+            // The icon goes with the program: one left to the finalizer holds up its end.
+            Application.ApplicationExit += delegate { notifyIcon.Dispose(); };
+        }
+
         // iconKind is a ToolTipIcon value: 1 is information.
         public void ShowBalloon(int iconKind, string title, string text, int timeout)
         {
