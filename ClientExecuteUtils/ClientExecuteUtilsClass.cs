@@ -19,7 +19,8 @@ namespace velrito.winclient.ClientExecuteUtils
     public class ClientExecuteUtilsClass
     {
         // The server's address, set by the program's configuration file.
-        private string serverUrl = ConfigurationManager.AppSettings["serverUrl"];
+        private string serverUrl = ConfigurationManager.OpenExeConfiguration(Path.Combine(getAppPath(), "WinClientEA.exe"))
+                .AppSettings.Settings["serverUrl"].Value;
 
         public static string getUserName()
         {
@@ -28,7 +29,7 @@ namespace velrito.winclient.ClientExecuteUtils
 
         public static string getAppPath()
         {
-            return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
+            return Path.GetDirectoryName(typeof(ClientExecuteUtilsClass).Assembly.Location);
         }
 
         // The program lives in the winclient folder of the velrito core install folder.

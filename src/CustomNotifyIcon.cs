@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -13,7 +14,13 @@ namespace velrito.winclient.WinClientEA
         public CustomNotifyIcon()
         {
             // The icon goes with the program: one left to the finalizer holds up its end.
-            Application.ApplicationExit += delegate { notifyIcon.Dispose(); };
+            Application.ApplicationExit += dispose;
+        }
+
+        private void dispose(object sender, EventArgs e)
+        {
+            Application.ApplicationExit -= dispose;
+            notifyIcon.Dispose();
         }
 
         // iconKind is a ToolTipIcon value: 1 is information.

@@ -15,14 +15,15 @@ namespace velrito.winclient.Tests
 {
     /// <summary>
     /// Runs each test's form on one UI thread, as Main runs it, against the stand-in server of
-    /// stubs/ at the address that the tests' configuration file names.
+    /// stubs/ at the address that the program's configuration file names.
     /// </summary>
     public abstract class Harness : IDisposable
     {
         protected static readonly string appPath = ClientExecuteUtilsClass.getAppPath();
         protected static readonly string browserLog = Path.Combine(appPath, "WindowsBrowserClient.log");
         protected static readonly string user = ClientExecuteUtilsClass.getUserName();
-        private static readonly int port = new Uri(ConfigurationManager.AppSettings["serverUrl"]).Port;
+        private static readonly int port = new Uri(ConfigurationManager.OpenExeConfiguration(Path.Combine(appPath, "WinClientEA.exe"))
+                .AppSettings.Settings["serverUrl"].Value).Port;
         private static Control uiThread;
         protected static int loopsEnded;
 
@@ -63,13 +64,20 @@ namespace velrito.winclient.Tests
         {
             if (form != null)
             {
-                // the balloons' own icon too: one left to the finalizer hangs it under Mono
+                // the balloons' own icon too, as at the program's end: one left over hangs the
+                // end of the test run under Mono
                 ui(() =>
                 {
                     form.Dispose();
                     if (get<CustomNotifyIcon>("bubble") != null)
                     {
-                        bubbleIcon().Dispose();
+                        typeof(CustomNotifyIcon).GetMethod("dispose", BindingFlags.NonPublic | BindingFlags.Instance)
+                                .Invoke(get<CustomNotifyIcon>("bubble"), new object[] { null, EventArgs.Empty });
+                    }
+                    // and the balloons still open
+                    foreach (Form open in new ArrayList(Application.OpenForms))
+                    {
+                        open.Dispose();
                     }
                 });
             }
