@@ -306,8 +306,8 @@ namespace velrito.winclient.WinClientEA
 
                 // get area available on desktop
                 Rectangle r = System.Windows.Forms.SystemInformation.WorkingArea;
-                w = r.Width;
-                h = System.Windows.Forms.SystemInformation.WorkingArea.Height;
+                w = r.Right;
+                h = System.Windows.Forms.SystemInformation.WorkingArea.Bottom;
                     
                 // Places the window in the bottom-right corner of the desktop working area, so it
                 // stays clear of the taskbar.
@@ -404,12 +404,13 @@ namespace velrito.winclient.WinClientEA
                     XmlNode childNode = childNodeList.Item(i);
                     if (childNode.Name.Equals("MenuEntry"))
                     {
-                        // Each entry is stored at the position of its XML node, but the index
-                        // passed in counts only MenuEntry nodes.
-                        cmiArr[i] = parseMenuEntry(childNode, index);
+                        // The index passed in counts only MenuEntry nodes.
+                        cmiArr[index] = parseMenuEntry(childNode, index);
                         index++;
                     }
                 }
+                // other nodes, such as comments, leave no empty slots
+                Array.Resize(ref cmiArr, index);
                 // Submenus are added to the item's own MenuItems collection by the recursive call,
                 // so only top-level items land in the tray menu.
                 itemColl.AddRange(cmiArr);
@@ -933,6 +934,11 @@ namespace velrito.winclient.WinClientEA
                         connected = false;
                         killBrowserClient();
                         handleIconStatus();
+                        // polling goes on, as after an error that the server reports
+                        if (!userAborted)
+                        {
+                            checkEATimer.Start();
+                        }
                         return;
                     }
 
@@ -1180,12 +1186,19 @@ namespace velrito.winclient.WinClientEA
             Process[] processes = System.Diagnostics.Process.GetProcesses();
             for (int i = 0; i < processes.GetLength(0); i++)
             {
-                Console.WriteLine(processes[i].ProcessName);
-                // Every process with this name is killed, not just ones this client started. Any
-                // browser client left over from an earlier session closes when the state changes.
-                if (processes[i].ProcessName.ToLower().Equals("windowsbrowserclient"))
+                try
                 {
-                    processes[i].Kill();
+                    Console.WriteLine(processes[i].ProcessName);
+                    // Every process with this name is killed, not just ones this client started. Any
+                    // browser client left over from an earlier session closes when the state changes.
+                    if (processes[i].ProcessName.ToLower().Equals("windowsbrowserclient"))
+                    {
+                        processes[i].Kill();
+                    }
+                }
+                catch (Exception)
+                {
+                    // the process has ended since the list was taken
                 }
             }
         }
@@ -1314,6 +1327,12 @@ namespace velrito.winclient.WinClientEA
                         // Calling this on every state update is fine because generateContextMenu
                         // returns early once the menu is built.
                         generateContextMenu(contextMenu.MenuItems);
+                        // a menu that failed to load has disconnected
+                        if (userAborted)
+                        {
+                            handleIconStatus();
+                            return;
+                        }
 
                         menuItemConnectDisconnect.Text = getText("velrito.winclient.trayicon.menu.Disconnect");
                         trayIconEA.Text = getText("velrito.winclient.trayicon.state.Connected");
@@ -1461,7 +1480,7 @@ namespace velrito.winclient.WinClientEA
                 // every "${query}" in the template is replaced by the escaped text. For example,
                 // "type:doc ${query}" with "abc" becomes "type:doc abc".
                 if (defaultQuery.Length > 0) {
-                    while ( defaultQuery.IndexOf("${query}") != -1) {
+                    if ( defaultQuery.IndexOf("${query}") != -1) {
                         defaultQuery = defaultQuery.Replace(
                             "${query}", requestVal);
                     }

@@ -22,7 +22,7 @@ namespace velrito.winclient.Tests
         protected static readonly string appPath = ClientExecuteUtilsClass.getAppPath();
         protected static readonly string browserLog = Path.Combine(appPath, "WindowsBrowserClient.log");
         protected static readonly string user = ClientExecuteUtilsClass.getUserName();
-        private static readonly int port = new Uri(ConfigurationManager.OpenExeConfiguration(Path.Combine(appPath, "WinClientEA.exe"))
+        protected static readonly int port = new Uri(ConfigurationManager.OpenExeConfiguration(Path.Combine(appPath, "WinClientEA.exe"))
                 .AppSettings.Settings["serverUrl"].Value).Port;
         private static Control uiThread;
         protected static int loopsEnded;

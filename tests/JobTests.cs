@@ -5,8 +5,12 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using velrito.winclient.ClientExecuteUtils;
@@ -39,7 +43,7 @@ namespace velrito.winclient.Tests
             Assert.Equal("Status: Verbunden", balloon());
             Rectangle area = SystemInformation.WorkingArea;
             Assert.True(form.Visible);
-            Assert.Equal(new Point(area.Width - form.Width, area.Height - form.Height), form.Location);
+            Assert.Equal(new Point(area.Right - form.Width, area.Bottom - form.Height), form.Location);
             Assert.NotNull(menuItem("Eigene Dateien"));
             Assert.NotNull(menuItem("Neue E-Mail"));
             Assert.Equal("velrito Schnellsuche", form.Text);
@@ -84,6 +88,29 @@ namespace velrito.winclient.Tests
             Assert.Equal("Verbindungsfehler", get<NotifyIcon>("trayIconEA").Text);
             Assert.Null(menuItem("Eigene Dateien"));
             Assert.False(form.Visible);
+
+            // a reply that is not the server's form ends no polling either
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    byte[] request = new byte[65536];
+                    string read = "";
+                    while (!read.Contains("</Parameters>"))
+                    {
+                        read += Encoding.UTF8.GetString(request, 0, stream.Read(request, 0, request.Length));
+                    }
+                    byte[] empty = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    stream.Write(empty, 0, empty.Length);
+                }
+            });
+            poll();
+            listener.Stop();
+            Assert.False(get<bool>("connected"));
+            Assert.True(get<Timer>("checkEATimer").Enabled);
         }
 
         [Fact]

@@ -3,9 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using velrito.winclient.ClientExecuteUtils;
+using velrito.winclient.WinClientEA;
 using Xunit;
 using Timer = System.Windows.Forms.Timer;
 
@@ -43,6 +46,21 @@ namespace velrito.winclient.Tests
             call("comboBoxSearchItem_KeyDown", null, new KeyEventArgs(Keys.Return));
             string filled = "parameter.search.OpenSearch&p=query||type%3Amail%20subject%3Aa%26b%20OR%20body%3Aa%26b ";
             Assert.Contains(filled, browserLogWith(filled));
+
+            // a placeholder in the text itself is searched as it is, once
+            ui(() => get<TextBox>("searchText").Text = "${query}");
+            // beside the UI thread, which a search that does not end would hold for the rest of the run
+            Thread search = new Thread(() => typeof(WinClientEAForm).GetMethod("searchButton_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(form, new object[] { null, EventArgs.Empty }));
+            search.Start();
+            bool ended = search.Join(5000);
+            if (!ended)
+            {
+                search.Abort();
+            }
+            Assert.True(ended);
+            string once = "parameter.search.OpenSearch&p=query||type%3Amail%20subject%3A%24%7Bquery%7D%20OR%20body%3A%24%7Bquery%7D ";
+            Assert.Contains(once, browserLogWith(once));
         }
 
         [Fact]
