@@ -80,8 +80,7 @@ namespace velrito.winclient.WinClientEA
             // starting killer thread, for (maybe) sleeping blinker threads
             KillerThread killer = new KillerThread();
             // The kill method runs on its own thread so the constructor is not blocked by it.
-            ThreadStart threadDeleger = new ThreadStart(killer.kill);
-            Thread killerThread = new Thread(threadDeleger);
+            Thread killerThread = new Thread(new ThreadStart(killer.kill));
             killerThread.Start();
 
             connect(true);
