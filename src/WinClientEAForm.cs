@@ -306,7 +306,7 @@ namespace velrito.winclient.WinClientEA
                 // get area available on desktop
                 Rectangle r = System.Windows.Forms.SystemInformation.WorkingArea;
                 w = r.Right;
-                h = System.Windows.Forms.SystemInformation.WorkingArea.Bottom;
+                h = r.Bottom;
                     
                 // Places the window in the bottom-right corner of the desktop working area, so it
                 // stays clear of the taskbar.
