@@ -1490,10 +1490,10 @@ namespace velrito.winclient.WinClientEA
                 // The final query is encoded before being placed in the URL as the value of
                 // "query".
                 string url = "executeAction.do?parameterIdentifier=parameter.search.OpenSearch&p=query||" + clientExecuteUtils.encode(requestVal);
-                Hashtable paramRet3 = clientExecuteUtils.startWindowsBrowserClient(
+                Hashtable paramRet = clientExecuteUtils.startWindowsBrowserClient(
                         url, givenUserName, 550, 450,
                         " ");
-                handleError(paramRet3);
+                handleError(paramRet);
             }
         }
 
