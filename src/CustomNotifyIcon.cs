@@ -23,12 +23,11 @@ namespace velrito.winclient.WinClientEA
             notifyIcon.Dispose();
         }
 
-        // iconKind is a ToolTipIcon value: 1 is information.
-        public void ShowBalloon(int iconKind, string title, string text, int timeout)
+        public void ShowBalloon(ToolTipIcon icon, string title, string text, int timeout)
         {
             notifyIcon.Icon = SystemIcons.Information;
             notifyIcon.Visible = true;
-            notifyIcon.BalloonTipIcon = (ToolTipIcon)iconKind;
+            notifyIcon.BalloonTipIcon = icon;
             notifyIcon.BalloonTipTitle = title;
             notifyIcon.BalloonTipText = text;
             notifyIcon.ShowBalloonTip(timeout);

@@ -1018,7 +1018,7 @@ namespace velrito.winclient.WinClientEA
                 // The balloon is built as object text, quoted item text, the action and then a
                 // line naming who did it. "From/To" wording is used for mail, "changed from"
                 // wording otherwise.
-                bubble.ShowBalloon(1, getText("velrito.winclient.trayicon.message.NewMessage"),
+                bubble.ShowBalloon(ToolTipIcon.Info, getText("velrito.winclient.trayicon.message.NewMessage"),
                         lastItemObjectText + ": \"" + lastItemText +
                         "\" " + getText("velrito.winclient.trayicon.message.Haschanged") + " " + actionText + "\n" + brief,
                         30000);
@@ -1235,7 +1235,7 @@ namespace velrito.winclient.WinClientEA
                     bubble = new CustomNotifyIcon();
                 }
 
-                bubble.ShowBalloon(1, getText("velrito.winclient.trayicon.message.State"),
+                bubble.ShowBalloon(ToolTipIcon.Info, getText("velrito.winclient.trayicon.message.State"),
                         getText("velrito.winclient.trayicon.message.Connected"),
                         5000);
 
@@ -1269,7 +1269,7 @@ namespace velrito.winclient.WinClientEA
                             bubble = new CustomNotifyIcon();
                         }
 
-                        bubble.ShowBalloon(1, "Status", "Warte auf Netzlaufwerke...\n" +
+                        bubble.ShowBalloon(ToolTipIcon.Info, "Status", "Warte auf Netzlaufwerke...\n" +
                                 "Bitte verbinden Sie mind. 1 Netzlaufwerk zu velrito core mit dem Benutzer \"" +
                                 givenUserName + "\".\nOder melden Sie sich manuell an (hier rechte Maustaste)",
                                 5000);
